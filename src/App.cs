@@ -613,7 +613,7 @@ namespace DeployRules
                 }
 
             // Done handing the command line
-            if (exitValue > 0)
+            if (exitValue == 0)
                 {
                 LogMessage("Processing complete" + "\r\n");
                 }
