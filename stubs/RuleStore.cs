@@ -128,9 +128,12 @@ namespace Microsoft.RuleEngine
     AddItem (XElement item, bool publish)
         {
         string kind = item.Name.LocalName;
-        if (Find(kind, NameOf(item), Revision(item, "major"), Revision(item, "minor")) != null)
+        string name = NameOf(item);
+        int major = Revision(item, "major");
+        int minor = Revision(item, "minor");
+        if (Find(kind, name, major, minor) != null)
             {
-            throw new ArgumentException(Describe(kind, NameOf(item), Revision(item, "major"), Revision(item, "minor")) + " already exists in " + path + ".");
+            throw new ArgumentException(Describe(kind, name, major, minor) + " already exists in " + path + ".");
             }
         XElement copy = new XElement(item);
         if (publish)
