@@ -103,10 +103,10 @@ namespace DeployRules
                     else if (secondChar == 'l') // Log file name
                         {
                         // "/l" with nothing after it is ignored. Otherwise the name is taken from
-                        // the lower-cased copy of the argument.
+                        // the original argument, so it keeps its case.
                         if (lowerCaseArg.Length > 2)
                             {
-                            ParseCommandLineForLogFileName(lowerCaseArg);
+                            ParseCommandLineForLogFileName(arg);
                             }
                         }
                     }

@@ -165,8 +165,8 @@ namespace DeployRules.Tests
     LogFileGetsTheTitleAndTheMessages ()
         {
         WriteBrl("rules.xml", "Voc", "Pol");
-        Run("/i", "rules.xml", "/l:run.log");
-        string log = File.ReadAllText(Path.Combine(folder, "run.log"));
+        Run("/i", "rules.xml", "/l:Run.log");
+        string log = File.ReadAllText(Path.Combine(folder, "Run.log"));
         Assert.Contains("Rule Deployment Tool v1.0", log);
         Assert.Contains("Policy name: Pol", log);
         Assert.Contains("Processing complete", log);
